@@ -74,10 +74,10 @@ namespace DorsaTia
             AppendLog($"启动器已就绪。客户端目录: {_settings.ClientDirectory}");
 
             // Awaited first, so an automatic update starts only after the status check has
-            // finished.
+            // finished, and not at all if the user started a run while it was pending.
             await RefreshServerStatusAsync();
 
-            if (_settings.AutoCheckUpdateOnStart && Directory.Exists(_settings.ClientDirectory))
+            if (!_isUpdating && _settings.AutoCheckUpdateOnStart && Directory.Exists(_settings.ClientDirectory))
             {
                 // Silent mode suppresses both the up-to-date toast and the connection-failure
                 // toast for this startup check; a failure still shows in the status text and the
