@@ -147,10 +147,10 @@ public static class IniConfigService
 
         foreach (var (section, pairs) in keyMap)
         {
-            written.TryGetValue(section, out var written_);
+            written.TryGetValue(section, out var writtenKeys);
             // A section with no rewritten keys has no set, so every one of its keys counts as
             // missing.
-            var missing = pairs.Where(kv => written_ == null || !written_.Contains(kv.Key)).ToList();
+            var missing = pairs.Where(kv => writtenKeys == null || !writtenKeys.Contains(kv.Key)).ToList();
             if (missing.Count == 0) continue;
 
             if (sectionLastLine.TryGetValue(section, out var pos))
