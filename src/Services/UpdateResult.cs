@@ -2,9 +2,6 @@
  * Carries the outcome of a client update: whether it succeeded, whether anything changed, the
  * resulting version, and how many files were updated or deleted.
  */
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
 namespace DorsaTia.Services;
 public sealed record UpdateResult
 {
