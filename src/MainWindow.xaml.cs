@@ -638,7 +638,7 @@ namespace DorsaTia
             _settings.ClientDirectory = clientDir;
             // A blank URL falls back to a built-in default.
             _settings.UpdateServerUrl = string.IsNullOrWhiteSpace(UpdateServerUrlBox.Text)
-                ? "http://203.0.113.10:19888"
+                ? LauncherSettings.DefaultUpdateServer
                 : UpdateServerUrlBox.Text.Trim();
             _settings.PreserveConfigOnUpdate = PreserveConfigToggle.IsChecked == true;
             _settings.AutoCheckUpdateOnStart = AutoCheckUpdateToggle.IsChecked == true;
@@ -663,7 +663,7 @@ namespace DorsaTia
             _config.ClimbSpeedAuto = SettingsClimbAutoToggle.IsChecked == true;
             // NumberStyles.Float with the invariant culture accepts 2.5 but rejects 2,5, which
             // leaves the old climb speed in place.
-            if (double.TryParse(ClimbSpeedBox.Text.Trim(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var climbSpeed))
+            if (double.TryParse(ClimbSpeedBox.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var climbSpeed))
                 _config.ClimbSpeed = Math.Clamp(climbSpeed, 0.5, 5.0);
             _config.TalkRepeat = SettingsTalkRepeatToggle.IsChecked == true;
             if (int.TryParse(TalkTimeBox.Text.Trim(), out var talkTime))
